@@ -38,6 +38,8 @@ public static class OverlayEngine
         // The seed has to be taken from the input before BuildEntities runs, since every LINE and
         // TEXT written there consumes handles from NextEntityHandle.
         InitializeHandleSeed(dxf);
+        // The layer record takes its handle from NextHandle, so it comes after the seed.
+        dxf = DxfReactionWriter.EnsureReactionLayer(dxf);
         var entities = DxfReactionWriter.BuildEntities(data);
         var updated = DxfReactionWriter.InsertBeforeFinalEndSec(dxf, entities);
         // The header $HANDSEED must end up greater than every handle in the file, so it is
@@ -270,7 +272,9 @@ public static class OverlayEngine
                 }
                 else if (section == ReactionSection.Beams || section == ReactionSection.ShearWalls)
                 {
-                    var supportToken = Get(parts, 1).Trim();
+                    // The export writes a linked support as "Z1 linked to BM.2" in the support
+                    // column, so only the first word is the support token.
+                    var supportToken = Get(parts, 1).Trim().Split(' ')[0];
                     // Only Z0 and Z1 rows start a new support. A row marked "linked to" starts
                     // none, and the continuation rows after it are discarded, because
                     // currentPointSupport has been cleared.
