@@ -300,19 +300,16 @@ public static class OverlayEngine
                                 currentPointSupport.Values.Add(reaction);
                             }
 
-                            // A support is added to the list only when its first row already gave
-                            // a usable value. If that first row had none, the support is never
-                            // listed, and any values added to it later are lost.
-                            if (currentPointSupport.Values.Count > 0)
+                            // The support is listed even when its first row gave no usable value,
+                            // since the rows after it may still add some; the final guard below
+                            // drops it if none do.
+                            if (section == ReactionSection.Beams)
                             {
-                                if (section == ReactionSection.Beams)
-                                {
-                                    data.BeamSupports.Add(currentPointSupport);
-                                }
-                                else
-                                {
-                                    data.ShearWallSupports.Add(currentPointSupport);
-                                }
+                                data.BeamSupports.Add(currentPointSupport);
+                            }
+                            else
+                            {
+                                data.ShearWallSupports.Add(currentPointSupport);
                             }
                         }
                     }

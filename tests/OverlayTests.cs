@@ -139,6 +139,8 @@ public sealed class OverlayTests : IDisposable
         Assert.Equal(new OverlayResult(3, 1, 1), result);
         Assert.DoesNotContain(entities, e => e.Text.StartsWith("Lr") || e.Text.EndsWith("-55") || e.Text == "BW.2");
         Assert.Equal(["BM.1 Z1", "D Z: -1100"], Label(entities, "BM.1 Z1"));
+        // BM.2 Z0's own row is zero; the row after it still gives the support its label.
+        Assert.Equal(["BM.2 Z0", "D Z: -900"], Label(entities, "BM.2 Z0"));
     }
 
     [Fact]
