@@ -25,7 +25,7 @@ public static class OverlayEngine
     private const double DrawingCenterX = 13.0;
     private const double DrawingCenterY = 28.0;
 
-    private static double A(double value) => value * Options.AnnotationScale;
+    private static double ScaleAnnotation(double value) => value * Options.AnnotationScale;
 
     public static OverlayResult Create(string inputDxf, string reactionsFile, string outputDxf, OverlayOptions options)
     {
@@ -526,16 +526,16 @@ public static class OverlayEngine
         private static void AddBoxedPointSupport(StringBuilder sb, PointSupportReaction support)
         {
             var lines = BuildPointSupportTextLines(support);
-            var lineHeight = A(TextHeight);
-            var lineSpacing = A(TextLineSpacing);
-            var paddingX = A(BoxPaddingX);
-            var paddingY = A(BoxPaddingY);
-            var leaderGap = A(BoxLeaderGap);
-            var offset = A(BoxOffset);
+            var lineHeight = ScaleAnnotation(TextHeight);
+            var lineSpacing = ScaleAnnotation(TextLineSpacing);
+            var paddingX = ScaleAnnotation(BoxPaddingX);
+            var paddingY = ScaleAnnotation(BoxPaddingY);
+            var leaderGap = ScaleAnnotation(BoxLeaderGap);
+            var offset = ScaleAnnotation(BoxOffset);
             // Width is the estimated text width plus 18 percent and the padding on both sides,
             // rounded up to the next half unit (scaled). With AnnotationScale 1 and 10 characters:
             // max(1.2, 10·0.45·0.62)=2.79, ×1.18=3.29, +0.56=3.85, which rounds up to 4.0.
-            var width = RoundUpToIncrement(EstimateTextWidth(lines.Max(l => l.Length), lineHeight) * 1.18 + (paddingX * 2), A(0.5));
+            var width = RoundUpToIncrement(EstimateTextWidth(lines.Max(l => l.Length), lineHeight) * 1.18 + (paddingX * 2), ScaleAnnotation(0.5));
             var height = (lines.Count * lineSpacing) + (paddingY * 2);
 
             // A label leans away from the drawing centre, (13, 28) in unscaled drawing units, so
@@ -550,14 +550,14 @@ public static class OverlayEngine
                 (preferredX, -preferredY, offset),
                 (-preferredX, preferredY, offset),
                 (-preferredX, -preferredY, offset),
-                (preferredX, preferredY, offset + A(1.75)),
-                (preferredX, -preferredY, offset + A(1.75)),
-                (-preferredX, preferredY, offset + A(1.75)),
-                (-preferredX, -preferredY, offset + A(1.75)),
-                (preferredX, preferredY, offset + A(3.5)),
-                (preferredX, -preferredY, offset + A(3.5)),
-                (-preferredX, preferredY, offset + A(3.5)),
-                (-preferredX, -preferredY, offset + A(3.5))
+                (preferredX, preferredY, offset + ScaleAnnotation(1.75)),
+                (preferredX, -preferredY, offset + ScaleAnnotation(1.75)),
+                (-preferredX, preferredY, offset + ScaleAnnotation(1.75)),
+                (-preferredX, -preferredY, offset + ScaleAnnotation(1.75)),
+                (preferredX, preferredY, offset + ScaleAnnotation(3.5)),
+                (preferredX, -preferredY, offset + ScaleAnnotation(3.5)),
+                (-preferredX, preferredY, offset + ScaleAnnotation(3.5)),
+                (-preferredX, -preferredY, offset + ScaleAnnotation(3.5))
             };
 
             LabelRect labelRect = default;
@@ -579,7 +579,7 @@ public static class OverlayEngine
 
                 // This uses a clearance of 0.3 scaled units. The first candidate that keeps that
                 // clearance from every placed label wins.
-                if (OccupiedLabels.Any(existing => candidate.Intersects(existing, A(0.3))))
+                if (OccupiedLabels.Any(existing => candidate.Intersects(existing, ScaleAnnotation(0.3))))
                 {
                     continue;
                 }
@@ -597,7 +597,7 @@ public static class OverlayEngine
             {
                 var fallbackX = preferredX;
                 var fallbackY = preferredY;
-                var fallbackOffset = offset + A(5.25);
+                var fallbackOffset = offset + ScaleAnnotation(5.25);
                 var fallbackLabelX = support.X + (fallbackX * fallbackOffset);
                 var fallbackLabelY = support.Y + (fallbackY * fallbackOffset);
                 var left = fallbackX > 0 ? fallbackLabelX + leaderGap : fallbackLabelX - leaderGap - width;
@@ -638,9 +638,9 @@ public static class OverlayEngine
         private static void AddBearingWallText(StringBuilder sb, BearingWallReaction wall)
         {
             var lines = BuildBearingWallTextLines(wall);
-            var lineHeight = A(BearingWallTextHeight);
-            var lineSpacing = A(BearingWallLineSpacing);
-            var textOffset = A(BearingWallTextOffset);
+            var lineHeight = ScaleAnnotation(BearingWallTextHeight);
+            var lineSpacing = ScaleAnnotation(BearingWallLineSpacing);
+            var textOffset = ScaleAnnotation(BearingWallTextOffset);
             var maxCharacterCount = lines.Max(l => l.Length);
             var estimatedWidth = EstimateTextWidth(maxCharacterCount, lineHeight);
             var blockHeight = Math.Max(lineHeight, lines.Count * lineSpacing);
@@ -649,7 +649,7 @@ public static class OverlayEngine
             // The sideways step between wall-text candidates is the estimated width multiplied by
             // the text-height constant, with a floor of 1.25 scaled units. Each side gets five
             // positions: centred, then ±1 step, then ±2 steps.
-            var verticalStep = Math.Max(A(1.25), estimatedWidth * TextHeight);
+            var verticalStep = Math.Max(ScaleAnnotation(1.25), estimatedWidth * TextHeight);
             if (wall.IsMostlyVertical)
             {
                 var preferredSide = wall.MidX < DrawingCenterX ? -1 : 1;
@@ -703,7 +703,7 @@ public static class OverlayEngine
 
                 // Wall text uses a smaller clearance (0.18) than the boxed labels, so it can sit
                 // closer to what is already placed.
-                if (OccupiedLabels.Any(existing => rect.Intersects(existing, A(0.18))))
+                if (OccupiedLabels.Any(existing => rect.Intersects(existing, ScaleAnnotation(0.18))))
                 {
                     continue;
                 }
@@ -977,7 +977,7 @@ public static class OverlayEngine
         {
             // Width is estimated at 0.62 text heights per character, with a floor of 1.2 scaled
             // units so short labels still get a usable box.
-            return Math.Max(A(1.2), characterCount * textHeight * 0.62);
+            return Math.Max(ScaleAnnotation(1.2), characterCount * textHeight * 0.62);
         }
 
         private static void AddLegendNote(StringBuilder sb)
@@ -986,8 +986,8 @@ public static class OverlayEngine
             // text size follows AnnotationScale.
             var x = 0.6;
             var firstLineY = -3.0;
-            var lineHeight = A(TextHeight);
-            var lineSpacing = A(TextLineSpacing);
+            var lineHeight = ScaleAnnotation(TextHeight);
+            var lineSpacing = ScaleAnnotation(TextLineSpacing);
 
             AddText(sb, "NOTE:", x, firstLineY, lineHeight);
 
