@@ -377,25 +377,25 @@ public static class OverlayEngine
         /// Z0 keeps its coordinates in columns 7 and 8, and Z1 keeps them in columns 9 and 10, on
         /// the same row as the support token.
         /// </summary>
-        private static bool TryGetPointSupportLocation(string[] p, string supportToken, out double x, out double y)
+        private static bool TryGetPointSupportLocation(string[] parts, string supportToken, out double x, out double y)
         {
             x = 0;
             y = 0;
 
             if (supportToken == "Z0")
             {
-                return TryParse(Get(p, 7), out x) && TryParse(Get(p, 8), out y);
+                return TryParse(Get(parts, 7), out x) && TryParse(Get(parts, 8), out y);
             }
 
-            return TryParse(Get(p, 9), out x) && TryParse(Get(p, 10), out y);
+            return TryParse(Get(parts, 9), out x) && TryParse(Get(parts, 10), out y);
         }
 
-        private static ReactionValue? ParsePointReactionValue(string[] p)
+        private static ReactionValue? ParsePointReactionValue(string[] parts)
         {
-            var loadCase = Get(p, 2).Trim();
-            var direction = Get(p, 3).Trim();
-            var loadCaseType = Get(p, 4).Trim();
-            if (!TryParse(Get(p, 5), out var value))
+            var loadCase = Get(parts, 2).Trim();
+            var direction = Get(parts, 3).Trim();
+            var loadCaseType = Get(parts, 4).Trim();
+            if (!TryParse(Get(parts, 5), out var value))
             {
                 return null;
             }
@@ -423,12 +423,12 @@ public static class OverlayEngine
             };
         }
 
-        private static ReactionValue? ParseBearingWallReactionValue(string[] p)
+        private static ReactionValue? ParseBearingWallReactionValue(string[] parts)
         {
-            var loadCase = Get(p, 2).Trim();
-            var direction = Get(p, 3).Trim();
-            var loadCaseType = Get(p, 4).Trim();
-            if (!TryParse(Get(p, 5), out var value))
+            var loadCase = Get(parts, 2).Trim();
+            var direction = Get(parts, 3).Trim();
+            var loadCaseType = Get(parts, 4).Trim();
+            if (!TryParse(Get(parts, 5), out var value))
             {
                 return null;
             }
