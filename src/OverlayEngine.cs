@@ -646,10 +646,10 @@ public static class OverlayEngine
             var blockHeight = Math.Max(lineHeight, lines.Count * lineSpacing);
             var candidates = new List<(double X, double Y)>();
 
-            // The sideways step between wall-text candidates is the estimated width multiplied by
+            // The step along the wall between text candidates is the estimated width multiplied by
             // the text-height constant, with a floor of 1.25 scaled units. Each side gets five
             // positions: centred, then ±1 step, then ±2 steps.
-            var verticalStep = Math.Max(ScaleAnnotation(1.25), estimatedWidth * TextHeight);
+            var alongWallStep = Math.Max(ScaleAnnotation(1.25), estimatedWidth * TextHeight);
             if (wall.IsMostlyVertical)
             {
                 var preferredSide = wall.MidX < DrawingCenterX ? -1 : 1;
@@ -663,7 +663,7 @@ public static class OverlayEngine
                         ? wall.MidX - textOffset - estimatedWidth
                         : wall.MidX + textOffset;
 
-                    foreach (var yBias in new[] { 0, verticalStep, -verticalStep, 2 * verticalStep, -2 * verticalStep })
+                    foreach (var yBias in new[] { 0, alongWallStep, -alongWallStep, 2 * alongWallStep, -2 * alongWallStep })
                     {
                         candidates.Add((lineX, wall.MidY + (blockHeight / 2.0) + yBias));
                     }
@@ -682,7 +682,7 @@ public static class OverlayEngine
                         ? wall.MidY - textOffset
                         : wall.MidY + textOffset + blockHeight;
 
-                    foreach (var xBias in new[] { 0, verticalStep, -verticalStep, 2 * verticalStep, -2 * verticalStep })
+                    foreach (var xBias in new[] { 0, alongWallStep, -alongWallStep, 2 * alongWallStep, -2 * alongWallStep })
                     {
                         candidates.Add((wall.MidX - (estimatedWidth / 2.0) + xBias, lineY));
                     }
