@@ -595,16 +595,14 @@ public static class OverlayEngine
             // even larger offset, and it is placed without checking for overlap.
             if (!placed)
             {
-                var fallbackX = preferredX;
-                var fallbackY = preferredY;
                 var fallbackOffset = offset + ScaleAnnotation(5.25);
-                var fallbackLabelX = support.X + (fallbackX * fallbackOffset);
-                var fallbackLabelY = support.Y + (fallbackY * fallbackOffset);
-                var left = fallbackX > 0 ? fallbackLabelX + leaderGap : fallbackLabelX - leaderGap - width;
-                var bottom = fallbackY > 0 ? fallbackLabelY + leaderGap : fallbackLabelY - leaderGap - height;
+                var fallbackLabelX = support.X + (preferredX * fallbackOffset);
+                var fallbackLabelY = support.Y + (preferredY * fallbackOffset);
+                var left = preferredX > 0 ? fallbackLabelX + leaderGap : fallbackLabelX - leaderGap - width;
+                var bottom = preferredY > 0 ? fallbackLabelY + leaderGap : fallbackLabelY - leaderGap - height;
                 labelRect = new LabelRect(left, bottom, left + width, bottom + height);
-                labelConnectionX = fallbackX > 0 ? labelRect.Left : labelRect.Right;
-                labelConnectionY = fallbackY > 0 ? labelRect.Bottom : labelRect.Top;
+                labelConnectionX = preferredX > 0 ? labelRect.Left : labelRect.Right;
+                labelConnectionY = preferredY > 0 ? labelRect.Bottom : labelRect.Top;
             }
 
             // The fallback rectangle is recorded as well, so later labels still steer around it.
@@ -795,7 +793,6 @@ public static class OverlayEngine
         private static List<ReactionValue> SelectSolutionResults(IEnumerable<ReactionValue> source)
         {
             return source
-                .ToList()
                 .GroupBy(v => new
                 {
                     v.LoadCase,
@@ -1043,8 +1040,6 @@ public static class OverlayEngine
 
         private static void AddText(StringBuilder sb, string text, double x, double y, double height)
         {
-            var safe = SanitizeText(text);
-
             sb.AppendLine("0");
             sb.AppendLine("TEXT");
             sb.AppendLine("5");
@@ -1066,7 +1061,7 @@ public static class OverlayEngine
             sb.AppendLine("40");
             sb.AppendLine(ToDxfLength(height));
             sb.AppendLine("1");
-            sb.AppendLine(safe);
+            sb.AppendLine(SanitizeText(text));
             sb.AppendLine("50");
             sb.AppendLine("0.0");
             sb.AppendLine("7");
