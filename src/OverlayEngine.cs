@@ -567,13 +567,13 @@ public static class OverlayEngine
 
             foreach (var (sx, sy, off) in candidates)
             {
-                var labelLeft = support.X + (sx * off);
-                var labelBottom = support.Y + (sy * off);
+                var labelX = support.X + (sx * off);
+                var labelY = support.Y + (sy * off);
                 // The leader gap sits between the diagonal end point and the box. The box grows
                 // away from the support, so its nearest corner always faces the support.
-                var left = sx > 0 ? labelLeft + leaderGap : labelLeft - leaderGap - width;
+                var left = sx > 0 ? labelX + leaderGap : labelX - leaderGap - width;
                 var right = left + width;
-                var bottom = sy > 0 ? labelBottom + leaderGap : labelBottom - leaderGap - height;
+                var bottom = sy > 0 ? labelY + leaderGap : labelY - leaderGap - height;
                 var top = bottom + height;
                 var candidate = new LabelRect(left, bottom, right, top);
 
